@@ -7,6 +7,7 @@
  * longer list.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -17,6 +18,18 @@ using System.Windows.Shapes;
 
 namespace QuareDex.RigCard
 {
+    /// <summary>
+    /// The card model that MainWindow edits, saves and loads and Card draws; an empty Title,
+    /// Subtitle or PhotoPath means none.
+    /// </summary>
+    public class CardData
+    {
+        public string Title = "";
+        public string Subtitle = "";
+        public string PhotoPath = "";
+        public List<Spec> Specs = new List<Spec>();
+    }
+
     public static class Card
     {
         /// <summary>
