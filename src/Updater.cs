@@ -42,15 +42,10 @@ namespace Valsarix.Updater
             var version = lines[0].Trim();
             var url = new Uri(lines[1].Trim(), UriKind.Absolute).AbsoluteUri;
             current = current ?? Assembly.GetEntryAssembly().GetName().Version;
-            return Full(Version.Parse(version.TrimStart('v', 'V'))) > Full(current) ? new Release { Version = version, Url = url } : null;
+            return Version.Parse(version.TrimStart('v', 'V')) > current ? new Release { Version = version, Url = url } : null;
         }
 
-        /// <summary>
-        /// Fills missing parts with 0, so "1.1" equals the assembly's 1.1.0.0.
-        /// </summary>
-        static Version Full(Version v) { return new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0)); }
-
-        static string RunningExe() { return Assembly.GetEntryAssembly().Location; }
+        internal static string RunningExe() { return Assembly.GetEntryAssembly().Location; }
 
         /// <summary>
         /// Downloads url beside the exe as exe.new, renames the exe (running or not, Windows
@@ -102,7 +97,7 @@ namespace Valsarix.Updater
                 try
                 {
                     await Task.Run(delegate { DirtyUpdate.Install(url); });
-                    Process.Start(Assembly.GetEntryAssembly().Location);
+                    Process.Start(DirtyUpdate.RunningExe());
                     Application.Current.Shutdown();
                 }
                 catch (Exception ex)

@@ -64,7 +64,7 @@ namespace QuareDex.RigCard.Tests
         public void SameVersionIsNotOffered()
         {
             files["/rig-card.txt"] = "1.1\n" + site + "RigCard.exe\n";
-            Assert.Null(DirtyUpdate.Check("rig-card", new Version(1, 1, 0, 0)));
+            Assert.Null(DirtyUpdate.Check("rig-card", new Version(1, 1)));
         }
 
         [Theory]
