@@ -63,7 +63,7 @@ namespace QuareDex.RigCard
                 b.CacheOption = BitmapCacheOption.OnLoad;
                 b.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
                 b.DecodePixelWidth = 2400;
-                b.UriSource = new Uri(path);
+                b.UriSource = new Uri(System.IO.Path.GetFullPath(path));
                 b.EndInit();
                 b.Freeze();
                 return b;

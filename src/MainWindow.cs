@@ -332,9 +332,10 @@ namespace QuareDex.RigCard
                 var dest = Path.Combine(DataDir, "photo" + ext);
                 // Every earlier photo.* file is removed first, so a new photo with a different
                 // extension doesn't leave the old one behind; a failed delete of any one file is
-                // ignored.
-                foreach (var old in Directory.GetFiles(DataDir, "photo.*")) { try { File.Delete(old); } catch { } }
-                File.Copy(dlg.FileName, dest, true);
+                // ignored. The chosen file itself is kept when it already sits there.
+                var src = Path.GetFullPath(dlg.FileName);
+                foreach (var old in Directory.GetFiles(DataDir, "photo.*")) { if (!string.Equals(Path.GetFullPath(old), src, StringComparison.OrdinalIgnoreCase)) try { File.Delete(old); } catch { } }
+                if (!string.Equals(Path.GetFullPath(dest), src, StringComparison.OrdinalIgnoreCase)) File.Copy(src, dest, true);
                 data.PhotoPath = dest;
             }
             catch { data.PhotoPath = dlg.FileName; }
