@@ -113,7 +113,7 @@ namespace QuareDex.RigCard
             // Root layout returned as the window content. DockPanel docks children in the order
             // they are added, and with LastChildFill on by default, the grid added last takes
             // whatever space the header, banner and status line leave.
-            var unused = new DockPanel { Margin = new Thickness(14) };
+            var root = new DockPanel { Margin = new Thickness(14) };
 
             var header = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
             var headerBtns = new StackPanel { Orientation = Orientation.Horizontal };
@@ -132,18 +132,18 @@ namespace QuareDex.RigCard
             titles.Children.Add(new TextBlock { Text = "Reads your PC and sim gear, you fill in the rest, then share it as an image.", Foreground = Dim });
             header.Children.Add(titles);
             DockPanel.SetDock(header, Dock.Top);
-            unused.Children.Add(header);
+            root.Children.Add(header);
 
             // Update available? Banner sits between the header and the rest.
             updateBanner = new Valsarix.Updater.DirtyUpdateBanner("rig-card", "Rig Card");
             DockPanel.SetDock(updateBanner, Dock.Top);
-            unused.Children.Add(updateBanner);
+            root.Children.Add(updateBanner);
 
             status = new TextBlock { Margin = new Thickness(0, 8, 0, 0), Foreground = Dim, TextWrapping = TextWrapping.Wrap };
             // Docked at the bottom before the grid is added, so the status line keeps its own row
             // and the grid fills the space between it and the banner.
             DockPanel.SetDock(status, Dock.Bottom);
-            unused.Children.Add(status);
+            root.Children.Add(status);
 
             var grid = new Grid();
             // A fixed 470-pixel editing column, then a 12-pixel gap, then the preview column,
@@ -225,8 +225,8 @@ namespace QuareDex.RigCard
             Grid.SetColumn(rightCard, 2);
             grid.Children.Add(rightCard);
 
-            unused.Children.Add(grid);
-            return unused;
+            root.Children.Add(grid);
+            return root;
         }
 
         /// <summary>
