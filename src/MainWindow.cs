@@ -22,7 +22,7 @@ namespace QuareDex.RigCard
     {
         // ── VALSARIX colours
         static readonly Brush Bg      = B("#202020");
-        static readonly Brush Card2   = B("#2C2C2C");
+        static readonly Brush CardBg  = B("#2C2C2C");
         static readonly Brush Accent  = B("#E03030");
         static readonly Brush Good    = B("#2ECC71");
         static readonly Brush Dim     = B("#9A9A9A");
@@ -427,7 +427,7 @@ namespace QuareDex.RigCard
         }
         static Border CardBox(UIElement c)
         {
-            return new Border { Background = Card2, CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = c };
+            return new Border { Background = CardBg, CornerRadius = new CornerRadius(6), Padding = new Thickness(12), Child = c };
         }
 
         // ===================== save / load =====================
