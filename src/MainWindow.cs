@@ -236,11 +236,10 @@ namespace QuareDex.RigCard
         void RenderRows()
         {
             rowsPanel.Children.Clear();
-            foreach (var si in data.Specs.ToList())
+            foreach (var s in data.Specs.ToList())
             {
                 // Each row's handlers capture their own Spec s, so edits go straight into that
                 // object.
-                var s = si;
                 var row = new Grid { Margin = new Thickness(0, 2, 0, 2) };
                 // Column widths for the tick, label, value, PC box and delete button; -1 marks the
                 // value column, which becomes a star column taking the remaining width.
