@@ -3,8 +3,6 @@
  */
 using System;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace QuareDex.RigCard
 {

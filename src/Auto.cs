@@ -166,7 +166,7 @@ namespace QuareDex.RigCard
             // yields empty.
             var a = v as ushort[];
             if (a == null) return "";
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             foreach (var c in a) { if (c == 0) break; sb.Append((char)c); }
             return sb.ToString().Trim();
         }

@@ -84,7 +84,7 @@ namespace QuareDex.RigCard
                 root.Children.Add(new Image { Source = photo, Stretch = Stretch.UniformToFill, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
                 // Horizontal scrim: nearly opaque at the left edge, where the text sits, fading to
                 // mostly transparent at the right so the photo shows through there.
-                var scrim = new LinearGradientBrush { StartPoint = new System.Windows.Point(0, 0), EndPoint = new System.Windows.Point(1, 0) };
+                var scrim = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0) };
                 scrim.GradientStops.Add(new GradientStop(Color.FromArgb(0xF2, 0x0A, 0x0A, 0x0A), 0));
                 scrim.GradientStops.Add(new GradientStop(Color.FromArgb(0xD7, 0x0A, 0x0A, 0x0A), 0.55));
                 scrim.GradientStops.Add(new GradientStop(Color.FromArgb(0x46, 0x0A, 0x0A, 0x0A), 1));
@@ -95,7 +95,7 @@ namespace QuareDex.RigCard
             {
                 // Without a photo, a red glow centred just past the bottom-right corner and five
                 // slanted stripes fill the background.
-                var glow = new RadialGradientBrush { Center = new System.Windows.Point(0.92, 1.05), GradientOrigin = new System.Windows.Point(0.92, 1.05), RadiusX = 0.7, RadiusY = 0.9 };
+                var glow = new RadialGradientBrush { Center = new Point(0.92, 1.05), GradientOrigin = new Point(0.92, 1.05), RadiusX = 0.7, RadiusY = 0.9 };
                 glow.GradientStops.Add(new GradientStop(Color.FromArgb(0x6E, Red.R, Red.G, Red.B), 0));
                 glow.GradientStops.Add(new GradientStop(Color.FromArgb(0, Red.R, Red.G, Red.B), 1));
                 glow.Freeze();
@@ -110,7 +110,7 @@ namespace QuareDex.RigCard
                     // Each stripe is a parallelogram 38 wide that shifts 420 left over the full
                     // height; for i=4, x=1460, so its top spans 1460–1498 and its bottom
                     // 1040–1078.
-                    p.Points = new PointCollection { new System.Windows.Point(x, 0), new System.Windows.Point(x + 38, 0), new System.Windows.Point(x + 38 - 420, H), new System.Windows.Point(x - 420, H) };
+                    p.Points = new PointCollection { new Point(x, 0), new Point(x + 38, 0), new Point(x + 38 - 420, H), new Point(x - 420, H) };
                     stripes.Children.Add(p);
                 }
                 root.Children.Add(stripes);
@@ -181,7 +181,7 @@ namespace QuareDex.RigCard
         /// the label is 16.5 and each item has 18.6 below it. Values wrap within the column width
         /// and are cut with an ellipsis past a height of size×2.7, which is 81 at size 30.
         /// </summary>
-        static StackPanel Column(System.Collections.Generic.List<Spec> specs, double size, double width)
+        static StackPanel Column(List<Spec> specs, double size, double width)
         {
             var col = new StackPanel();
             foreach (var s in specs)

@@ -219,7 +219,7 @@ namespace QuareDex.RigCard
             preview = new Border { Background = Brushes.Black };
             // A Viewbox with Uniform stretch scales the full-size card down to the column while
             // keeping its aspect ratio.
-            right.Children.Add(new Viewbox { Child = preview, Stretch = System.Windows.Media.Stretch.Uniform, VerticalAlignment = VerticalAlignment.Top });
+            right.Children.Add(new Viewbox { Child = preview, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Top });
 
             var rightCard = CardBox(right);
             Grid.SetColumn(rightCard, 2);
@@ -326,7 +326,7 @@ namespace QuareDex.RigCard
             {
                 // If creating the folder or copying fails, the catch falls back to pointing at the
                 // chosen file where it is.
-                System.IO.Directory.CreateDirectory(DataDir);
+                Directory.CreateDirectory(DataDir);
                 var ext = Path.GetExtension(dlg.FileName).ToLowerInvariant();
                 var dest = Path.Combine(DataDir, "photo" + ext);
                 // Every earlier photo.* file is removed first, so a new photo with a different
@@ -364,12 +364,12 @@ namespace QuareDex.RigCard
                 // the "PNG" format name, so a target can pick whichever it reads.
                 d.SetImage(bmp);
                 // Discord prefers a PNG on the clipboard – add one too
-                var ms = new System.IO.MemoryStream();
+                var ms = new MemoryStream();
                 var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
                 enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp)); enc.Save(ms); ms.Position = 0;
                 d.SetData("PNG", ms);
                 // Passing true keeps the data on the clipboard after the program exits.
-                System.Windows.Clipboard.SetDataObject(d, true);
+                Clipboard.SetDataObject(d, true);
                 SetStatus("Copied – paste it straight into Discord with Ctrl+V.", Good);
             }
             catch (Exception ex) { SetStatus("Couldn't copy: " + ex.Message, Accent); }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
-using QuareDex.RigCard;
 using Xunit;
 
 namespace QuareDex.RigCard.Tests
